@@ -67,8 +67,9 @@ namespace psp_wpx_tool
 
         private static void ExtractFiles(BinaryReader br, List<FileEntry> fileEntries, string filename)
         {
-            // Every dot is replaced, so "data.rpx" unpacks into "data_rpx" beside the archive.
-            string fileOutFolder = filename.Replace(".", "_");
+            // Every dot of the archive's file name is replaced, so "data.rpx" unpacks into
+            // "data_rpx" beside the archive.
+            string fileOutFolder = Path.Combine(Path.GetDirectoryName(filename), Path.GetFileName(filename).Replace(".", "_"));
             if (!Directory.Exists(fileOutFolder)) { Directory.CreateDirectory(fileOutFolder); }
             int unknownCount = 0;
             //go through each entry
@@ -88,7 +89,7 @@ namespace psp_wpx_tool
                     try
                     {
                         br.BaseStream.Seek(fileEntries[i].fileOffset, SeekOrigin.Begin);
-                        File.WriteAllBytes(fileOutFolder + "\\unknown_" + unknownCount++, br.ReadBytes((int)fileEntries[i].fileSize));
+                        File.WriteAllBytes(Path.Combine(fileOutFolder, "unknown_" + unknownCount++), br.ReadBytes((int)fileEntries[i].fileSize));
                     } catch (Exception)
                     {
                         Console.WriteLine("I give up.  Error trying to write out unknown file");
@@ -104,7 +105,7 @@ namespace psp_wpx_tool
         private static string GetOutputPath(string folder, string name)
         {
             string basePath = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            string fullPath = Path.GetFullPath(folder + "\\" + name);
+            string fullPath = Path.GetFullPath(Path.Combine(folder, name));
             if (!fullPath.StartsWith(basePath, StringComparison.OrdinalIgnoreCase))
             {
                 throw new IOException("Entry name points outside the output folder: " + name);
