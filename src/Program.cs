@@ -150,8 +150,9 @@ namespace psp_wpx_tool
                 if ((i + 1) < fileEntries.Count)
                 {
                     // Pads up to the next 16-byte boundary; for example, position 0x1234 gives 16
-                    // - 4 = 12 zero bytes, so the next entry starts at 0x1240.
-                    int pad = 16 - (int)(bw.BaseStream.Position % 16);    //aligned to 16
+                    // - 4 = 12 zero bytes, so the next entry starts at 0x1240, and an aligned
+                    // position gets none.
+                    int pad = (16 - (int)(bw.BaseStream.Position % 16)) % 16;    //aligned to 16
                     for (int p = 0; p < pad; p++)
                     {
                         bw.Write((byte)0);
@@ -218,7 +219,7 @@ namespace psp_wpx_tool
             {
                 try
                 {
-                    BinaryReader br = new BinaryReader(File.OpenRead(filePath));
+                    using BinaryReader br = new BinaryReader(File.OpenRead(filePath));
                     string sig = Encoding.ASCII.GetString(br.ReadBytes(3));
                     byte sigNumber = br.ReadByte();     //should be k
                     int headerValue = br.ReadInt32();
@@ -254,7 +255,7 @@ namespace psp_wpx_tool
                         byte[] compressed = ZlibStream.CompressBuffer(updatedFile.ToArray());
                         // Writing goes to a ".new" file first, and the original is replaced only
                         // after the new one is closed.
-                        BinaryWriter bw = new BinaryWriter(File.OpenWrite(filePath + ".new"));
+                        BinaryWriter bw = new BinaryWriter(File.Create(filePath + ".new"));
 
                         br.BaseStream.Seek(0, SeekOrigin.Begin);
                         bw.Write(br.ReadBytes(0x800));  //dump header info back in
@@ -275,7 +276,7 @@ namespace psp_wpx_tool
                     br1.Close();
                 } catch(Exception e)
                 {
-
+                    Console.WriteLine(filePath + ": " + e.Message);
                 }
             }
         }
