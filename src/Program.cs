@@ -179,13 +179,13 @@ namespace psp_wpx_tool
             }
             //back to start
             bw.BaseStream.Seek(0, SeekOrigin.Begin);
-            MemoryStream newOne = new MemoryStream();
-            bw.BaseStream.CopyTo(newOne);
-            newOne.Seek(0, SeekOrigin.Begin);
+            MemoryStream rebuiltMs = new MemoryStream();
+            bw.BaseStream.CopyTo(rebuiltMs);
+            rebuiltMs.Seek(0, SeekOrigin.Begin);
             // A copy of the uncompressed rebuild is also written to rebuilt.bin in the working
             // folder.
-            File.WriteAllBytes("rebuilt.bin", newOne.ToArray());
-            return newOne;
+            File.WriteAllBytes("rebuilt.bin", rebuiltMs.ToArray());
+            return rebuiltMs;
         }
 
         static void Main(string[] args)
@@ -196,19 +196,19 @@ namespace psp_wpx_tool
             //as its read in, if the file name is same as parameter, use the file instead and replace it
             string mode = args[0];
             string rpxFile = args[1];
-            string rpxFolder = "";
+            string insertFile = "";
             // Any mode other than "e" means replace, and it needs a third argument with the
             // replacement file's path.
             if (mode != "e")
             {
-                rpxFolder = args[2];
+                insertFile = args[2];
             }
             List<string> fileList = new List<string>();
             // A folder is only walked in extract mode. All its files, in subfolders too, are
             // treated as archives.
-            bool twoFoldersOpen = Directory.Exists(rpxFile);
+            bool isFolder = Directory.Exists(rpxFile);
 
-            if (mode == "e" && twoFoldersOpen)
+            if (mode == "e" && isFolder)
             {
                 fileList = Directory.GetFiles(rpxFile, "*", SearchOption.AllDirectories).ToList(); 
             } else
@@ -238,18 +238,18 @@ namespace psp_wpx_tool
                         zs.CopyTo(unpackedMs);
                     }
                     //pass it along to a binary reader
-                    BinaryReader br1 = new BinaryReader(unpackedMs);
+                    BinaryReader unpackedBr = new BinaryReader(unpackedMs);
                     uint entryListSize = 0;
                     //returns the list of file entries.  
                     //entryListSize is the offset where the entry list ends.
-                    List<FileEntry> fileEntries = GetFileEntries(br1, out entryListSize);
+                    List<FileEntry> fileEntries = GetFileEntries(unpackedBr, out entryListSize);
                     if (mode == "e")
                     {
-                        ExtractFiles(br1, fileEntries, filePath);
+                        ExtractFiles(unpackedBr, fileEntries, filePath);
                         br.Close();
                     } else
                     {
-                        MemoryStream updatedFile = InsertFiles(br1, fileEntries, rpxFolder);
+                        MemoryStream updatedFile = InsertFiles(unpackedBr, fileEntries, insertFile);
                         //update header size, re-compress again
                         uint updatedUnpackSize = (uint)updatedFile.Length;
                         byte[] compressed = ZlibStream.CompressBuffer(updatedFile.ToArray());
@@ -273,7 +273,7 @@ namespace psp_wpx_tool
                         File.Delete(filePath);
                         File.Move(filePath + ".new", filePath);
                     }
-                    br1.Close();
+                    unpackedBr.Close();
                 } catch(Exception e)
                 {
                     Console.WriteLine(filePath + ": " + e.Message);
