@@ -131,7 +131,7 @@ namespace psp_wpx_tool
             {
                 // The original offset must be used for the seek before the next line overwrites it
                 // with the position in the rebuilt stream.
-                br.BaseStream.Seek((int)fileEntries[i].fileOffset, SeekOrigin.Begin);
+                br.BaseStream.Seek(fileEntries[i].fileOffset, SeekOrigin.Begin);
                 fileEntries[i].fileOffset = (uint)bw.BaseStream.Position;
 
                 byte[] data = br.ReadBytes((int)fileEntries[i].fileSize);
@@ -164,7 +164,7 @@ namespace psp_wpx_tool
             UInt32 newFilesize = (uint)bw.BaseStream.Length;
             //write new sizes and offsets to header
             bw.BaseStream.Seek(8, SeekOrigin.Begin);
-            bw.Write((UInt32)(newFilesize));
+            bw.Write(newFilesize);
 
             //move to directory entry point
             bw.BaseStream.Seek(16, SeekOrigin.Begin);
@@ -229,7 +229,7 @@ namespace psp_wpx_tool
                     // The archive header is 0x800 bytes; the zlib data follows it and is
                     // packedSize bytes long.
                     br.BaseStream.Seek(0x800, SeekOrigin.Begin);    //file data starts at 0x800.  Read compressed data into stream
-                    MemoryStream ms = new MemoryStream(br.ReadBytes((int)packedSize));
+                    MemoryStream ms = new MemoryStream(br.ReadBytes(packedSize));
                     // The stream starts with unpackedSize zero bytes, and CopyTo overwrites them
                     // from position 0.
                     MemoryStream unpackedMs = new MemoryStream(new byte[unpackedSize]);
